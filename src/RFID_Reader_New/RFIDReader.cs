@@ -1,0 +1,44 @@
+using System;
+using System.IO.Ports;
+using RFID.Properties;
+
+namespace RFID.Reader
+{
+    public class TagReadInfo
+    {
+        public RFIDStatus status = RFIDStatus.OK;
+        public byte antennaNumber = 0;
+        public byte epcLength = 0;
+        public string EPC = "";
+        public double RSSI = 0;
+        public ushort PC = 0;
+        public byte XPC1 = 0x00;
+        public byte XPC2 = 0x00;
+
+        public TagReadInfo()
+        {
+            this.Clear();
+        }
+        public void Clear()
+        {
+            this.status = RFIDStatus.OK;
+            this.antennaNumber = 0;
+            this.EPC = "";
+            this.RSSI = 0;
+            this.PC = 0;
+            this.XPC1 = 0x00;
+            this.XPC2 = 0x00;
+        }
+    }
+    public class ReaderConfig
+    {
+        public byte numberOfAntennas = 0;
+        public byte numberOfEthernetPorts = 0;
+        public byte numberOfGPIs = 0;
+        public byte numberOfGPOs = 0;
+        public Boolean hasDCInput = false;
+
+        public ReaderConfig()
+        { }
+    }
+}
