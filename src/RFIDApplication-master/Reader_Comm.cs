@@ -7,6 +7,30 @@ using System.Reflection;
 
 namespace RFID.ReaderComm
 {
+    // Subsystem of the reader that a message goes to; it selects the frame header
+    public enum ReaderSubsystem
+    {
+        RFID_Module,        // frames start A5 5A
+        RFID_Controller,    // frames start B9 9B
+        SendRawData         // bytes sent as they are, no frame
+    }
+
+    // Outcome of one asynchronous send or receive
+    public enum ReaderCommExceptionCodes
+    {
+        OK = 0,
+        ReaderSocketForciblyClosed,
+        SendCallbackException,
+        ReceiveCallbackException,
+        ReceivedErrorResponse,
+        InvalidResponseCode,
+        InvalidHeader,
+        InvalidResponseSize,
+        SocketClosed,
+        IncorrectCRC,
+        InvalidTrailer
+    }
+
     // State object for reading client data asynchronously
     public class StateObject
     {
@@ -104,7 +128,7 @@ namespace RFID.ReaderComm
         public bool clearedToSend { get; set; }
         
         private bool disposed = false;
-        private Microsoft.Win32.SafeHandles.SafeFileHandle handle = new Microsoft.Win32.SafeHandles.SafeFileHandle(IntPtr.Zero, true);
+        private Microsoft.Win32.SafeHandles.SafeFileHandle handle = new Microsoft.Win32.SafeHandles.SafeFileHandle(IntPtr.Zero, false);
         private int port = -1;
         private System.Net.IPAddress ipAddress = null;
         private System.Net.Sockets.Socket client = null;

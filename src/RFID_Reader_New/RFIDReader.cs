@@ -4,6 +4,31 @@ using RFID.Properties;
 
 namespace RFID.Reader
 {
+    /// <summary>
+    /// Result of each RFIDReader request; DONE ends a continuous read.
+    /// </summary>
+    public enum RFIDStatus
+    {
+        OK,
+        FAILED,
+        DONE
+    }
+
+    /// <summary>
+    /// Lock action for one memory region of a tag.
+    /// </summary>
+    [Flags]
+    public enum RFIDLockState
+    {
+        Lock = 0x01,
+        Unlock = 0x02
+    }
+
+    /// <summary>
+    /// Receives each tag reported during a continuous read.
+    /// </summary>
+    public delegate void TagReadHandler(TagReadInfo tagReadInfo);
+
     public class TagReadInfo
     {
         public RFIDStatus status = RFIDStatus.OK;

@@ -186,6 +186,8 @@ namespace RFID.Reader
         public void SetTagReadCallback(TagReadHandler continuousTagReadHandler)
         {
             continuousReadCallback = continuousTagReadHandler;
+            if (!continuousReadWorker.IsBusy)
+                continuousReadWorker.RunWorkerAsync();
         } // End, Public Method, SetTagReadCallback
 
         /// <summary>
