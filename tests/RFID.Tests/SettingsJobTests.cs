@@ -244,6 +244,7 @@ namespace RFID.Tests
                 byte[] address = new byte[4];
                 uint port = 0, interval = 0, count = 0;
 
+                // Only SetIPv4CommLink points the reader at the stand-in's port
                 reader.SetIPv4CommLink(TestReaders.Loopback, (ushort)simulator.Port);
                 reader.SetIPv6Address("::1");
                 Assert.Equal(RFIDStatus.OK, reader.SetHeartbeatConfig(new byte[] { 127, 0, 0, 1 }, 9000, 30, 5));
