@@ -74,12 +74,20 @@ namespace ReaderSim
         }
 
         /// <summary>
+        /// The number of EPC words that the PC gives, within the bank.
+        /// </summary>
+        private int EpcWords
+        {
+            get { return Math.Min(this.banks[EpcBank][1] >> 11, this.banks[EpcBank].Length - 2); }
+        }
+
+        /// <summary>
         /// The PC word followed by as many EPC words as the PC gives, as bytes.
         /// </summary>
         public byte[] PcAndEpc()
         {
             ushort[] epcBank = this.banks[EpcBank];
-            int words = Math.Min(epcBank[1] >> 11, epcBank.Length - 2);
+            int words = this.EpcWords;
             byte[] result = new byte[2 + (words * 2)];
             for (int i = 0; i <= words; i++)
             {
@@ -145,7 +153,7 @@ namespace ReaderSim
         public void UpdateCrc()
         {
             ushort[] epcBank = this.banks[EpcBank];
-            int words = Math.Min(epcBank[1] >> 11, epcBank.Length - 2);
+            int words = this.EpcWords;
             int crc = 0xFFFF;
             for (int i = 1; i <= words + 1; i++)
             {
