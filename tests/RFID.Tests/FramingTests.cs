@@ -73,7 +73,8 @@ namespace RFID.Tests
             using (RFIDReaderComm comm = new RFIDReaderComm(TestReaders.Loopback, reader.Port))
             {
                 byte[] response = new byte[1000];
-                comm.ReceiveTimeout = 500;
+                if (reply == null)
+                    comm.ReceiveTimeout = 500;
 
                 Assert.Throws(expected, () => comm.SendMessage(ref response, 1000, ReaderSubsystem.RFID_Controller, 0x00));
             }

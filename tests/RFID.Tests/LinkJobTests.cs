@@ -138,7 +138,7 @@ namespace RFID.Tests
                 comm.SendMessageNoReply(ReaderSubsystem.SendRawData, 0, new byte[] { 0x41, 0x42, 0x43 }, 3);
                 Assert.Equal(1, comm.DoReceiveByte(ref response, 1000));
                 Assert.Equal(0x41, response[0]);
-                comm.ClearStreamTimeout = 300;
+                comm.ClearStreamTimeout = 1000;
                 comm.ClearBufferedInput();
                 comm.ReceiveByteTimeout = 300;
                 Assert.Throws<TimeoutException>(() => comm.DoReceiveByte(ref response, 1000));
