@@ -882,6 +882,7 @@ namespace RFID.ReaderComm
                 System.Console.WriteLine(MethodBase.GetCurrentMethod().Name + ": " + e.ToString());
             }
             this.clearDone.WaitOne(this.ClearStreamTimeout);
+            this.Shutdown();
         }
         private void ClearBufferCallback(IAsyncResult ar)
         {

@@ -134,14 +134,16 @@ namespace RFID.Tests
                 Assert.Equal(3, comm.DoReceive(ref response, 1000, ReaderSubsystem.RFID_Module, 0x02));
                 Assert.Equal(new byte[] { 3, 1, 2 }, response[..3]);
 
-                // Raw bytes come back as they were sent; what is left is cleared
+                // Raw bytes come back as they were sent; what is left is cleared,
+                // and the next request gets its own reply
                 comm.SendMessageNoReply(ReaderSubsystem.SendRawData, 0, new byte[] { 0x41, 0x42, 0x43 }, 3);
                 Assert.Equal(1, comm.DoReceiveByte(ref response, 1000));
                 Assert.Equal(0x41, response[0]);
                 comm.ClearStreamTimeout = 1000;
+                comm.ReceiveTimeout = 2000;
                 comm.ClearBufferedInput();
-                comm.ReceiveByteTimeout = 300;
-                Assert.Throws<TimeoutException>(() => comm.DoReceiveByte(ref response, 1000));
+                Assert.Equal(3, comm.SendMessage(ref response, 1000, ReaderSubsystem.RFID_Controller, 0x02));
+                Assert.Equal(new byte[] { 2, 4, 1 }, response[..3]);
                 comm.Dispose();
             }
         }
