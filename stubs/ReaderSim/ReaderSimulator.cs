@@ -213,9 +213,9 @@ namespace ReaderSim
         } // End, Private Method, Write
 
         /// <summary>
-        /// Send a frame: header, length of the whole frame, id, data, XOR checksum, 0D 0A.
+        /// A frame: header, length of the whole frame, id, data, XOR checksum, 0D 0A.
         /// </summary>
-        private void Reply(Session session, byte header, byte id, byte[] data)
+        public static byte[] Frame(byte header, byte id, params byte[] data)
         {
             byte[] frame = new byte[data.Length + 8];
             frame[0] = header;
@@ -228,7 +228,12 @@ namespace ReaderSim
                 frame[data.Length + 5] ^= frame[i];
             frame[data.Length + 6] = 0x0D;
             frame[data.Length + 7] = 0x0A;
-            this.Write(session, frame);
+            return frame;
+        } // End, Public Method, Frame
+
+        private void Reply(Session session, byte header, byte id, byte[] data)
+        {
+            this.Write(session, Frame(header, id, data));
         } // End, Private Method, Reply
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using ReaderSim;
 using RFID.ReaderComm;
 using Xunit;
 
@@ -12,8 +13,8 @@ namespace RFID.Tests
         [Fact]
         public void FramesEachRequestAndHandsBackTheReplyData()
         {
-            using (ScriptedReader reader = new ScriptedReader(TestReaders.Frame(0xA5, 0x11, 0x01),
-                TestReaders.Frame(0xB9, 0xA1, 0x41, 0x42)))
+            using (ScriptedReader reader = new ScriptedReader(ReaderSimulator.Frame(0xA5, 0x11, 0x01),
+                ReaderSimulator.Frame(0xB9, 0xA1, 0x41, 0x42)))
             using (RFIDReaderComm comm = new RFIDReaderComm(TestReaders.Loopback, reader.Port))
             {
                 byte[] response = new byte[1000];
@@ -43,26 +44,26 @@ namespace RFID.Tests
         [InlineData("no reply", typeof(TimeoutException))]
         public void RefusesAFaultyReply(string fault, Type expected)
         {
-            byte[] reply = TestReaders.Frame(0xB9, 0x01, 1, 2, 0);
+            byte[] reply = ReaderSimulator.Frame(0xB9, 0x01, 1, 2, 0);
             switch (fault)
             {
                 case "checksum":
                     reply[8] ^= 0xFF;
                     break;
                 case "header":
-                    reply = TestReaders.Frame(0xA5, 0x01, 1, 2, 0);
+                    reply = ReaderSimulator.Frame(0xA5, 0x01, 1, 2, 0);
                     break;
                 case "trailer":
                     reply[10] = 0x0B;
                     break;
                 case "response id":
-                    reply = TestReaders.Frame(0xB9, 0x03, 1, 2, 0);
+                    reply = ReaderSimulator.Frame(0xB9, 0x03, 1, 2, 0);
                     break;
                 case "unknown command":
                     reply = new byte[] { 0xB9, 0x9B, 0x00, 0x0A, 0xFE, 0x00, 0x20, 0xF4, 0x0D, 0x0A };
                     break;
                 case "error reply":
-                    reply = TestReaders.Frame(0xB9, 0xFE, 0x00, 0x21);
+                    reply = ReaderSimulator.Frame(0xB9, 0xFE, 0x00, 0x21);
                     break;
                 case "no reply":
                     reply = null;

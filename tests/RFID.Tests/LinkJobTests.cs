@@ -108,7 +108,7 @@ namespace RFID.Tests
         [Fact]
         public void ShutdownClosesTheConnection()
         {
-            using (ScriptedReader scripted = new ScriptedReader(TestReaders.Frame(0xB9, 0xA1, new byte[32])))
+            using (ScriptedReader scripted = new ScriptedReader(ReaderSimulator.Frame(0xB9, 0xA1, new byte[32])))
             {
                 RFIDReader reader = new RFIDReader(TestReaders.Loopback, scripted.Port);
                 string name;

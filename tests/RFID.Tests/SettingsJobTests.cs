@@ -42,8 +42,8 @@ namespace RFID.Tests
         [Fact]
         public void RefusesAnUnknownReaderConfigurationOrRegion()
         {
-            using (ScriptedReader scripted = new ScriptedReader(TestReaders.Frame(0xB9, 0xA9, 7),
-                TestReaders.Frame(0xA5, 0x2F, 1, 3)))
+            using (ScriptedReader scripted = new ScriptedReader(ReaderSimulator.Frame(0xB9, 0xA9, 7),
+                ReaderSimulator.Frame(0xA5, 0x2F, 1, 3)))
             {
                 RFIDReader reader = new RFIDReader(TestReaders.Loopback, scripted.Port);
                 ReaderConfig config;
@@ -76,12 +76,12 @@ namespace RFID.Tests
         public void NamesTheReaderWithTheOlderCommandWhenTheNewOneIsRefused()
         {
             byte[] refused = { 0xB9, 0x9B, 0x00, 0x0A, 0xFE, 0x00, 0x20, 0xF4, 0x0D, 0x0A };
-            using (ScriptedReader scripted = new ScriptedReader(refused, TestReaders.Frame(0xB9, 0xE5, 1)))
+            using (ScriptedReader scripted = new ScriptedReader(refused, ReaderSimulator.Frame(0xB9, 0xE5, 1)))
             {
                 RFIDReader reader = new RFIDReader(TestReaders.Loopback, scripted.Port);
 
                 Assert.Equal(RFIDStatus.OK, reader.SetReaderName("Gate"));
-                Assert.Equal(TestReaders.Frame(0xB9, 0xE4, Encoding.UTF8.GetBytes("Gate\0")), scripted.requests[1]);
+                Assert.Equal(ReaderSimulator.Frame(0xB9, 0xE4, Encoding.UTF8.GetBytes("Gate\0")), scripted.requests[1]);
                 reader.Shutdown();
             }
         }
@@ -216,7 +216,7 @@ namespace RFID.Tests
         public void ChangesTheNetworkSettingsAndFollowsTheNewPort()
         {
             using (ReaderSimulator simulator = TestReaders.StartSimulator())
-            using (ScriptedReader scripted = new ScriptedReader(TestReaders.Frame(0xB9, 0x13, 1)))
+            using (ScriptedReader scripted = new ScriptedReader(ReaderSimulator.Frame(0xB9, 0x13, 1)))
             {
                 RFIDReader reader = new RFIDReader(TestReaders.Loopback, scripted.Port);
                 bool dhcp = true;

@@ -28,24 +28,6 @@ namespace RFID.Tests
         }
 
         /// <summary>
-        /// A frame as the reader sends it: header, length, id, data, XOR checksum, 0D 0A.
-        /// </summary>
-        public static byte[] Frame(byte header, byte id, params byte[] data)
-        {
-            byte[] frame = new byte[data.Length + 8];
-            frame[0] = header;
-            frame[1] = (byte)((header == 0xA5) ? 0x5A : 0x9B);
-            frame[3] = (byte)frame.Length;
-            frame[4] = id;
-            data.CopyTo(frame, 5);
-            for (int i = 2; i < data.Length + 5; i++)
-                frame[data.Length + 5] ^= frame[i];
-            frame[data.Length + 6] = 0x0D;
-            frame[data.Length + 7] = 0x0A;
-            return frame;
-        }
-
-        /// <summary>
         /// The EPC as the library reports it: hex bytes joined by dashes.
         /// </summary>
         public static string Reported(string epc)
