@@ -205,6 +205,7 @@ namespace RFID.ReaderComm
 
             this.ipAddress = System.Net.IPAddress.Parse(sIPv6Address);
             this.useIPv6Socket = true;
+            this.Shutdown();
         }
         private void EstablishConnection(string context)
         {
@@ -411,6 +412,10 @@ namespace RFID.ReaderComm
                 {
                     state.exception = ReaderCommExceptionCodes.ReaderSocketForciblyClosed;
                 }
+                else
+                {
+                    state.exception = ReaderCommExceptionCodes.SendCallbackException;
+                }
                 state.exceptionMessage = se.ToString();
                 this.sendDone.Set();
             }
@@ -458,6 +463,8 @@ namespace RFID.ReaderComm
             catch (Exception ex)
             {
                 System.Console.WriteLine("Receive: " + ex.ToString());
+                this.Shutdown();
+                throw;
             }
             // Wait for receive to complete
             if (!this.receiveDone.WaitOne(this.ReceiveTimeout))
@@ -525,6 +532,7 @@ namespace RFID.ReaderComm
             // Wait for receive to complete
             if (!this.receiveDone.WaitOne(this.ReceiveTimeout))
             {
+                this.Shutdown();
                 throw new TimeoutException(MethodBase.GetCurrentMethod().Name + " (2): " + RFID.Properties.Resources.MsgReceiveTimeout);
             }
             if (state.exception != ReaderCommExceptionCodes.OK)
@@ -566,6 +574,20 @@ namespace RFID.ReaderComm
             client.BeginReceive(state.buffer, 0, StateObject.HeaderSize, 0, new AsyncCallback(HeaderCallback), state);
         }
 
+        // Let the caller waiting for this receive go on, shutting the link down first where asked. A receive
+        // on a socket that a newer connection has replaced since leaves that connection and its wait alone.
+        private void CompleteReceive(StateObject state, bool shutdown)
+        {
+            lock (this.socketAccessLock)
+            {
+                if ((this.client != null) && (this.client != state.workSocket))
+                    return;
+                if (shutdown)
+                    this.Shutdown();
+                this.receiveDone.Set();
+            }
+        }
+
         private void HeaderCallback(IAsyncResult ar)
         {
             StateObject state = (StateObject)ar.AsyncState;
@@ -583,7 +605,7 @@ namespace RFID.ReaderComm
                         {
                             state.exception = ReaderCommExceptionCodes.InvalidHeader;
                             state.exceptionMessage = String.Format(Resources.FmtInvalidHeaderBytes, state.buffer[0], state.buffer[1]);
-                            this.receiveDone.Set();
+                            this.CompleteReceive(state, false);
                             return;
                         }
                     }
@@ -594,7 +616,7 @@ namespace RFID.ReaderComm
                         {
                             state.exception = ReaderCommExceptionCodes.InvalidHeader;
                             state.exceptionMessage = String.Format(Resources.FmtInvalidHeaderBytes, state.buffer[0], state.buffer[1]);
-                            this.receiveDone.Set();
+                            this.CompleteReceive(state, false);
                             return;
                         }
                     }
@@ -604,7 +626,7 @@ namespace RFID.ReaderComm
                         state.exception = ReaderCommExceptionCodes.InvalidResponseSize;
                         state.exceptionMessage = String.Format(Resources.FmtIncorrectMsgSize,
                                     state.messageSize, StateObject.HeaderSize);
-                        this.receiveDone.Set();
+                        this.CompleteReceive(state, false);
                         return;
                     }
                     client.BeginReceive(state.buffer, StateObject.HeaderSize, (state.messageSize - StateObject.HeaderSize), 0, new AsyncCallback(ReceiveCallback), state);
@@ -619,15 +641,14 @@ namespace RFID.ReaderComm
                     state.exception = ReaderCommExceptionCodes.InvalidHeader;
                     state.exceptionMessage = String.Format( Resources.FmtIncorrectHeader,
                                             state.headerBytesRead, state.buffer[0], state.buffer[1], state.buffer[2], state.buffer[3]);
-                    this.receiveDone.Set();
+                    this.CompleteReceive(state, false);
                 }
             }
             catch (ObjectDisposedException)
             {
                 state.exception = ReaderCommExceptionCodes.SocketClosed;
                 state.exceptionMessage = RFID.Properties.Resources.MsgConnectionClosed;
-                this.Shutdown();
-                this.receiveDone.Set();
+                this.CompleteReceive(state, true);
             }
             catch (SocketException se)
             {
@@ -642,14 +663,13 @@ namespace RFID.ReaderComm
                 }
                 state.exceptionMessage = String.Format(RFID.Properties.Resources.FmtSocketExCode,errorcode) 
                                             + Environment.NewLine + se.ToString();
-                this.Shutdown();
-                this.receiveDone.Set();
+                this.CompleteReceive(state, true);
             }
             catch (Exception ex)
             {
                 state.exception = ReaderCommExceptionCodes.ReceiveCallbackException;
                 state.exceptionMessage = ex.ToString();
-                this.receiveDone.Set();
+                this.CompleteReceive(state, false);
             }
         }
 
@@ -735,7 +755,7 @@ namespace RFID.ReaderComm
                             state.buffer[(StateObject.HeaderSize + state.responseBytesRead) - 2], state.buffer[(StateObject.HeaderSize + state.responseBytesRead) - 1]);
                     }
                     //let the waiting caller know the receive has completed
-                    this.receiveDone.Set();
+                    this.CompleteReceive(state, false);
                 }
                 else if ((state.responseBytesRead > 0) && (StateObject.HeaderSize + state.responseBytesRead) < state.messageSize)
                 {
@@ -748,7 +768,7 @@ namespace RFID.ReaderComm
                     state.exception = ReaderCommExceptionCodes.InvalidResponseSize;
                     state.exceptionMessage = String.Format(Resources.FmtIncorrectRcvdByteCount,
                             state.messageSize, (StateObject.HeaderSize + state.responseBytesRead), BitConverter.ToString(state.buffer, 0, StateObject.HeaderSize + state.responseBytesRead));
-                    this.receiveDone.Set();
+                    this.CompleteReceive(state, false);
                 }
             }
             catch (SocketException se)
@@ -764,14 +784,13 @@ namespace RFID.ReaderComm
                 }
                 state.exceptionMessage = String.Format(RFID.Properties.Resources.FmtSocketExCode,errorcode)
                                             + Environment.NewLine + se.ToString();
-                this.Shutdown();
-                this.receiveDone.Set();
+                this.CompleteReceive(state, true);
             }
             catch (Exception ex)
             {
                 state.exception = ReaderCommExceptionCodes.ReceiveCallbackException;
                 state.exceptionMessage = ex.ToString();
-                this.receiveDone.Set();
+                this.CompleteReceive(state, false);
             }
         }
         public int DoReceiveByte(ref byte[] responseBuffer, int maxResponseLength)
@@ -779,6 +798,7 @@ namespace RFID.ReaderComm
             this.clearedToSend = false;
             this.EstablishConnection("ReceiveByte");
             StateObject state = new StateObject(this.client, 0, ReaderSubsystem.SendRawData);
+            state.messageSize = 1;
             this.receivedDataLength = 0;
             this.receivedData = responseBuffer;
 
@@ -795,6 +815,7 @@ namespace RFID.ReaderComm
             // Wait for receive to complete
             if (!this.receiveDone.WaitOne(this.ReceiveByteTimeout))
             {
+                this.Shutdown();
                 throw new TimeoutException(MethodBase.GetCurrentMethod().Name + " (2): " + RFID.Properties.Resources.MsgReceiveTimeout);
             }
             if (state.exception != ReaderCommExceptionCodes.OK)
@@ -845,21 +866,21 @@ namespace RFID.ReaderComm
                         this.receivedData[x] = state.buffer[x];
                     }
                     this.receivedDataLength = state.responseBytesRead;
-                    this.receiveDone.Set();
+                    this.CompleteReceive(state, false);
                 }
                 else //There was some problem
                 {
                     state.exception = ReaderCommExceptionCodes.InvalidResponseSize;
                     state.exceptionMessage = String.Format(Resources.FmtIncorrectRcvdByteCount,
                             state.messageSize, (StateObject.HeaderSize + state.responseBytesRead), BitConverter.ToString(state.buffer, 0, StateObject.HeaderSize + state.responseBytesRead));
-                    this.receiveDone.Set();
+                    this.CompleteReceive(state, false);
                 }
             }
             catch (Exception ex)
             {
                 state.exception = ReaderCommExceptionCodes.ReceiveCallbackException;
                 state.exceptionMessage = ex.ToString();
-                this.receiveDone.Set();
+                this.CompleteReceive(state, false);
             }
         }
         public void ClearBufferedInput()

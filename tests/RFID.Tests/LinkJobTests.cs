@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using ReaderSim;
 using RFID.Reader;
@@ -101,6 +103,10 @@ namespace RFID.Tests
                 Assert.True(reader.ClearedToSend());
                 reader.ResetReceiveTimeout();
                 Assert.Equal(RFIDStatus.OK, reader.GetReaderName(out name));
+
+                // A reader that goes away ends the read with a failure, not with an empty tag
+                simulator.Dispose();
+                Assert.Equal(RFIDStatus.FAILED, reader.ReadNextTag(ref first));
                 reader.Shutdown();
             }
         }
@@ -134,17 +140,38 @@ namespace RFID.Tests
                 Assert.Equal(3, comm.DoReceive(ref response, 1000, ReaderSubsystem.RFID_Module, 0x02));
                 Assert.Equal(new byte[] { 3, 1, 2 }, response[..3]);
 
+                // A receive that timed out leaves nothing behind to take the next reply
+                comm.ReceiveTimeout = 500;
+                Assert.Throws<TimeoutException>(() => comm.DoReceive(ref response, 1000, ReaderSubsystem.RFID_Module, 0x02));
+                comm.ReceiveTimeout = 2000;
+                comm.SendMessageNoReply(ReaderSubsystem.RFID_Module, 0x00);
+                Assert.Equal(3, comm.DoReceive(ref response, 1000, ReaderSubsystem.RFID_Module, 0x00));
+                Assert.Equal(new byte[] { 1, 0, 3 }, response[..3]);
+
                 // Raw bytes come back as they were sent; what is left is cleared,
                 // and the next request gets its own reply
                 comm.SendMessageNoReply(ReaderSubsystem.SendRawData, 0, new byte[] { 0x41, 0x42, 0x43 }, 3);
                 Assert.Equal(1, comm.DoReceiveByte(ref response, 1000));
                 Assert.Equal(0x41, response[0]);
                 comm.ClearStreamTimeout = 1000;
-                comm.ReceiveTimeout = 2000;
                 comm.ClearBufferedInput();
                 Assert.Equal(3, comm.SendMessage(ref response, 1000, ReaderSubsystem.RFID_Controller, 0x02));
                 Assert.Equal(new byte[] { 2, 4, 1 }, response[..3]);
                 comm.Dispose();
+            }
+
+            // A send on a connection that the reader has reset fails
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (RFIDReaderComm comm = new RFIDReaderComm(TestReaders.Loopback, (ushort)((IPEndPoint)listener.LocalEndpoint).Port))
+            {
+                comm.SendMessageNoReply(ReaderSubsystem.RFID_Module, 0x8C);
+                using (Socket accepted = listener.AcceptSocket())
+                {
+                    accepted.LingerState = new LingerOption(true, 0);
+                }
+                listener.Stop();
+                Assert.Throws<Exception>(() => comm.SendMessageNoReply(ReaderSubsystem.RFID_Module, 0x8C));
             }
         }
     }
