@@ -48,6 +48,7 @@ namespace RFID.Reader
         {
             this.status = RFIDStatus.OK;
             this.antennaNumber = 0;
+            this.epcLength = 0;
             this.EPC = "";
             this.RSSI = 0;
             this.PC = 0;

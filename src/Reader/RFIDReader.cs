@@ -369,7 +369,7 @@ namespace RFID.Reader
             int bytesRead = this.client.SendMessage(ref responseBuffer, maxResponseSize,
                 ReaderSubsystem.RFID_Module, (byte)ModuleCommands.GET_READER_ID);
 
-            int id = ((responseBuffer[0] * 256 + responseBuffer[1]) * 256 +
+            uint id = (((uint)responseBuffer[0] * 256 + responseBuffer[1]) * 256 +
                 responseBuffer[2]) * 256 + responseBuffer[3];
 
             readerId = id.ToString();
@@ -609,6 +609,8 @@ namespace RFID.Reader
             RFIDStatus result;
 
             result = this.GetGen2Params(ref gen2Params);
+            if (result != RFIDStatus.OK)
+                return result;
             byte mask = 0xCF;       // Mask for the Query command's Session Bits
             gen2Params[3] = (byte)(gen2Params[3] & mask);
 
@@ -970,16 +972,16 @@ namespace RFID.Reader
             if (readerName.Length > 31)
                 return RFIDStatus.FAILED;
 
-            int strSize = readerName.Length + 1;
+            int strSize = Encoding.UTF8.GetByteCount(readerName) + 1;
             byte[] aName = new byte[strSize];
             byte[] nameVal = Encoding.UTF8.GetBytes(readerName);
             bool oldVersion = false;
 
 
-            for (int i = 0; i < readerName.Length; i++)
+            for (int i = 0; i < nameVal.Length; i++)
                 aName[i] = nameVal[i];
 
-            aName[readerName.Length] = 0x00;
+            aName[nameVal.Length] = 0x00;
 
 
             // See if newer variant works; if not, try original
@@ -1497,9 +1499,11 @@ namespace RFID.Reader
                     tri.status = this.ReadNextTag(ref tri);
 
                     TagReadHandler helper = continuousReadCallback;
+                    if (helper == null)
+                        return;
                     lock (helper)
                     {
-                        continuousReadCallback(tri);
+                        helper(tri);
                     }
 
 
@@ -1529,6 +1533,7 @@ namespace RFID.Reader
                 if (bytesRead == 0)
                 {
                     readInfo.EPC = "No Data";
+                    return result;
                 }
                 else
                 {
@@ -1577,13 +1582,13 @@ namespace RFID.Reader
                 
                 } catch (RFID.ReaderComm.InvalidResponseException e)
                 {
-                    Console.WriteLine("ReadNextTag ignoring: " + e.Message);
-                    // do nothing; ignore
+                    Console.WriteLine("ReadNextTag failed: " + e.Message);
+                    result = RFIDStatus.FAILED;
                 }
                 catch (Exception e)
                 {
-                    Console.WriteLine("ReadNextTag ignoring: " + e.Message);
-                    // do nothing; ignore
+                    Console.WriteLine("ReadNextTag failed: " + e.Message);
+                    result = RFIDStatus.FAILED;
                 }
 
                 return result;

@@ -40,10 +40,11 @@ namespace RFID.Tests
         }
 
         [Fact]
-        public void RefusesAnUnknownReaderConfigurationOrRegion()
+        public void RefusesAnUnknownConfigurationOrRegionAndAShortGen2Reply()
         {
             using (ScriptedReader scripted = new ScriptedReader(ReaderSimulator.Frame(0xB9, 0xA9, 7),
-                ReaderSimulator.Frame(0xA5, 0x2F, 1, 3)))
+                ReaderSimulator.Frame(0xA5, 0x2F, 1, 3), ReaderSimulator.Frame(0xA5, 0x23, 1, 2, 3, 4),
+                ReaderSimulator.Frame(0xA5, 0x21, 1)))
             {
                 RFIDReader reader = new RFIDReader(TestReaders.Loopback, scripted.Port);
                 ReaderConfig config;
@@ -52,6 +53,10 @@ namespace RFID.Tests
                 Assert.Equal(RFIDStatus.FAILED, reader.GetReaderConfiguration(out config));
                 Assert.Equal(RFIDStatus.FAILED, reader.GetRegionSetting(out region));
                 Assert.Equal("Unknown", region);
+
+                // Gen2 parameters that could not be read are not written back
+                Assert.Equal(RFIDStatus.FAILED, reader.SetSessionParameter(2));
+                Assert.Equal(3, scripted.requests.Count);
                 reader.Shutdown();
             }
         }
