@@ -972,9 +972,9 @@ namespace RFID.Reader
             if (readerName.Length > 31)
                 return RFIDStatus.FAILED;
 
-            int strSize = Encoding.UTF8.GetByteCount(readerName) + 1;
-            byte[] aName = new byte[strSize];
             byte[] nameVal = Encoding.UTF8.GetBytes(readerName);
+            int strSize = nameVal.Length + 1;
+            byte[] aName = new byte[strSize];
             bool oldVersion = false;
 
 
