@@ -46,7 +46,7 @@ namespace RFID.ReaderComm
         public int headerBytesRead = 0;
         public byte[] buffer = new byte[BufferSize];
         public int responseBytesRead = 0;
-        public ReaderCommExceptionCodes exception = 0;
+        public ReaderCommExceptionCodes exception = ReaderCommExceptionCodes.OK;
         public String exceptionMessage = "";
         public object exceptionData = null;
 
@@ -211,9 +211,7 @@ namespace RFID.ReaderComm
         {
             try
             {
-                object thisLock = socketAccessLock;
-                System.Threading.Monitor.Enter(thisLock);
-                try
+                lock (this.socketAccessLock)
                 {
                     if ((this.client == null) || (!this.client.Connected))
                     {
@@ -236,10 +234,6 @@ namespace RFID.ReaderComm
                         }
 
                     }
-                }
-                finally
-                {
-                    System.Threading.Monitor.Exit(thisLock);
                 }
             }
             catch (Exception ex)
@@ -391,18 +385,14 @@ namespace RFID.ReaderComm
 
         private void SendCallback(IAsyncResult ar)
         {
-            int bytesSent = 0;
             StateObject state = (StateObject)ar.AsyncState;
             
             try
             {
-                // Retrieve the state object and the client socket
-                // from the asynchronous state object.
-                state = (StateObject)ar.AsyncState;
                 Socket client = state.workSocket;
 
                 // Complete sending the data to the remote device.
-                bytesSent = client.EndSend(ar);
+                client.EndSend(ar);
                 this.sendDone.Set();
             }
             catch (SocketException se)
@@ -558,7 +548,7 @@ namespace RFID.ReaderComm
                         string data = BitConverter.ToString(state.buffer, 0, (state.responseBytesRead + state.headerBytesRead));
                         Console.WriteLine("Data length: " + (state.responseBytesRead + state.headerBytesRead).ToString());
                         Console.WriteLine("Data: " + data);
-                        throw new InvalidResponseException(state.exceptionMessage, (byte)(state.commandId1 + 1), state.buffer[4], (state.responseBytesRead + state.headerBytesRead), data);
+                        throw new InvalidResponseException(state.exceptionMessage, (byte)(state.commandId1 + 1), state.buffer[StateObject.HeaderSize], (state.responseBytesRead + state.headerBytesRead), data);
                     }
                     else
                         throw new Exception(MethodBase.GetCurrentMethod().Name + " (6): " + state.exceptionMessage);
@@ -683,7 +673,7 @@ namespace RFID.ReaderComm
                 state.responseBytesRead += client.EndReceive(ar);
                 if (state.responseBytesRead > 0)
                 {
-                    if (state.buffer[4] == 0xFF)
+                    if (state.buffer[StateObject.HeaderSize] == 0xFF)
                     {
                         state.commandId1 = 0xFE;
                         state.commandId2 = 0xFE;
@@ -891,7 +881,6 @@ namespace RFID.ReaderComm
         {
             StateObject state = new StateObject(this.client, 0, ReaderSubsystem.RFID_Controller);
 
-            state.workSocket = this.client;
             this.clearDone.Reset();
             try
             {
@@ -942,7 +931,7 @@ namespace RFID.ReaderComm
             }
             message[2] = (byte)(messageSize / 256);
             message[3] = (byte)(messageSize % 256);
-            message[4] = (byte)messageId;
+            message[4] = messageId;
             for (int messageIndex = 0; messageIndex < dataLength; messageIndex++)
             {
                 message[messageIndex + 5] = messageData[messageIndex];
