@@ -122,7 +122,7 @@ namespace RFID.Reader
 
         private TagReadHandler continuousReadCallback = null;
         private BackgroundWorker continuousReadWorker = null;
-        private ManualResetEvent mre = new ManualResetEvent(false); // Create a ManualResetEvent
+        private ManualResetEvent continuousReadSignal = new ManualResetEvent(false);
 
         #endregion
 
@@ -204,7 +204,7 @@ namespace RFID.Reader
                 savedReceiveTimeout = 0;
 
                 if (continuousReadCallback != null)
-                    mre.Set();
+                    continuousReadSignal.Set();
                 continuousReadWorker.CancelAsync();
                 continuousReadCallback = null;
             }
@@ -402,7 +402,6 @@ namespace RFID.Reader
         public RFIDStatus SetAntennaPowerSetting(UInt32 antennaId, double readPower, double writePower)
         {
             RFIDStatus retVal = RFIDStatus.OK;
-            String asHex;
             int iReadPower = (int)(readPower * 100.0);
             int iWritePower = (int)(writePower * 100.0);
             byte[] requestData = new byte[6];
@@ -416,7 +415,6 @@ namespace RFID.Reader
 
             int bytesRead = this.client.SendMessage(ref responseBuffer, maxResponseSize,
                 ReaderSubsystem.RFID_Module, (byte)ModuleCommands.SET_ANTENNA_POWER, requestData, 6);
-            asHex = BitConverter.ToString(responseBuffer, 0, bytesRead);
 
             if (responseBuffer[0] == 1)
             {
@@ -632,7 +630,7 @@ namespace RFID.Reader
             int bytesRead = this.client.SendMessage(ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Module,
                 (byte)ModuleCommands.GET_SEARCH_MODE);
 
-            searchMode = (byte)responseBuffer[1];
+            searchMode = responseBuffer[1];
             return ((responseBuffer[0] == 1) ? RFIDStatus.OK : RFIDStatus.FAILED);
         }
 
@@ -662,7 +660,7 @@ namespace RFID.Reader
 
             if (bytesRead == 3)
             {
-                linkParams = (byte)responseBuffer[2];
+                linkParams = responseBuffer[2];
                 retVal = ((responseBuffer[0] == 1) ? RFIDStatus.OK : RFIDStatus.FAILED);
             }
 
@@ -783,10 +781,10 @@ namespace RFID.Reader
             this.client.SendMessage(ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller,
                  (byte)SensorCommands.GET_ANT_READ_SEQUENCE);
 
-            sequenceLength = (byte)responseBuffer[0];
+            sequenceLength = responseBuffer[0];
 
             for (int i = 0; i < antennaSequence.Length; i++)
-                antennaSequence[i] = (byte)responseBuffer[i + 1];
+                antennaSequence[i] = responseBuffer[i + 1];
 
             return RFIDStatus.OK;
         }
@@ -1090,7 +1088,7 @@ namespace RFID.Reader
 
             // If the IP address or port changed, we need to reset this object so any future 
             // calls go to the right place
-            if (bytesRead > 0 && responseBuffer[0] == (byte)1)
+            if (bytesRead > 0 && responseBuffer[0] == 1)
             {
                 this.client.Shutdown();
                 this.SetIPv4CommLink(ipAddress, sensorPort);
@@ -1276,7 +1274,7 @@ namespace RFID.Reader
             int bytesRead = this.client.SendMessage(ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller,
                 (byte)SensorCommands.RESTORE_SAVED_CONFIG);
 
-            if (bytesRead > 0 && responseBuffer[0] == (byte)1)
+            if (bytesRead > 0 && responseBuffer[0] == 1)
             {
                 this.client.Shutdown();
                 return RFIDStatus.OK;
@@ -1294,7 +1292,7 @@ namespace RFID.Reader
             int bytesRead = this.client.SendMessage(ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller,
                 (byte)SensorCommands.RESET_TO_DEFAULT_CONFIG);
 
-            if (bytesRead > 0 && responseBuffer[0] == (byte)1)
+            if (bytesRead > 0 && responseBuffer[0] == 1)
             {
                 this.client.Shutdown();
                 return RFIDStatus.OK;
@@ -1444,7 +1442,7 @@ namespace RFID.Reader
 
             // Release any background worker that might be waiting on a signal
             if (this.continuousReadCallback != null)
-                mre.Set();
+                continuousReadSignal.Set();
 
             args[0] = 0x00;
             args[1] = 0x00;
@@ -1481,9 +1479,9 @@ namespace RFID.Reader
             while (true)
             {
                 // Start out waiting for a client to request a continuous tag read.
-                // Once we get the OK, clear the mre for next time
-                mre.WaitOne();
-                mre.Reset();
+                // Once we get the OK, clear the signal for next time
+                continuousReadSignal.WaitOne();
+                continuousReadSignal.Reset();
 
                 TagReadInfo tri = new TagReadInfo();
 
@@ -1498,12 +1496,12 @@ namespace RFID.Reader
                     tri = new TagReadInfo();
                     tri.status = this.ReadNextTag(ref tri);
 
-                    TagReadHandler helper = continuousReadCallback;
-                    if (helper == null)
+                    TagReadHandler handler = continuousReadCallback;
+                    if (handler == null)
                         return;
-                    lock (helper)
+                    lock (handler)
                     {
-                        helper(tri);
+                        handler(tri);
                     }
 
 
@@ -1572,7 +1570,7 @@ namespace RFID.Reader
 
                 // Get the antenna ID
                 if (bytesRead > 0)
-                    readInfo.antennaNumber = (byte)responseBuffer[bytesRead - 1];
+                    readInfo.antennaNumber = responseBuffer[bytesRead - 1];
                 else
                 {
                     readInfo.EPC = "Bad Response";
